@@ -1,0 +1,7 @@
+namespace EventLogManager
+{
+    internal class EventLogDBConnectionClosedExc : EventLogDBConnectionExc
+    {
+        public EventLogDBConnectionClosedExc() : base("Error: EventLog database connection is closed!") {}
+    }
+}
