@@ -4,7 +4,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using System;
-using System.Diagnostics.WindowsPerformanceCounters;
 using System.Threading;
 
 namespace EventLogManager

@@ -33,7 +33,7 @@ namespace EventLogManager
                 }
 
                 EventLogEntryWriter eventLogEntryWriter = new EventLogEntryWriter(
-                    EventWriterFactory.CreateWriter(EventLogManager.Common.WRITER_TYPE.Bulk));
+                    EventWriterFactory.CreateWriter(EventLogManager.Common.WRITER_TYPE.wt_bulk));
 
                 // The writer runs at least once, then waits up to 100 ms for the exit signal
                 // before each new pass.
