@@ -44,6 +44,7 @@ namespace EventLogManager
             // Stays false until this call owns the in-progress flag, so a rejected second caller
             // never deletes the file of the running backup.
             var deleteBackupFileOnError = false;
+            var ownsBackupFlag = false;
 
             try
             {
@@ -60,6 +61,7 @@ namespace EventLogManager
                     }
 
                     _backupInProgress = Boolean.TrueString;
+                    ownsBackupFlag = true;
                 }
 
                 _backupCanceledByUser = false;
@@ -160,14 +162,15 @@ namespace EventLogManager
             }
             finally
             {
-                // Runs on both success and failure, so the in-progress flag is always cleared,
-                // even when this call threw because another backup was running.
+                // Runs on both success and failure; the in-progress flag is cleared only by the
+                // call that set it, not by one that was refused because another backup was running.
                 if (deleteBackupFileOnError)
                 {
                     DeleteBackupFile(path);
                 }
 
                 // reset back up flag
+                if (ownsBackupFlag)
                 lock (_backupInProgress)
                 {
                     _backupInProgress = Boolean.FalseString;

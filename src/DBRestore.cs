@@ -29,6 +29,7 @@ namespace EventLogManager
 
         public void Start(EventLogServerRestoreCallbacks callbacks, string path)
         {
+            var ownsRestoreFlag = false;
             try
             {
                 // If there is another restore, it returns an error.
@@ -42,6 +43,7 @@ namespace EventLogManager
                     }
 
                     _restoreInProgress = Boolean.TrueString;
+                    ownsRestoreFlag = true;
                 }
 
                 _progressCallback = callbacks;
@@ -147,7 +149,8 @@ namespace EventLogManager
             }
             finally
             {
-                // reset restore flag
+                // reset restore flag, only by the call that set it
+                if (ownsRestoreFlag)
                 lock (_restoreInProgress)
                 {
                     _restoreInProgress = Boolean.FalseString;

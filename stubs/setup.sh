@@ -29,6 +29,7 @@ if ! runuser -u postgres -- "$PGBIN/pg_ctl" -D "$DATA" status >/dev/null; then
         -o "-p $PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
 
+export PGOPTIONS="-c client_min_messages=warning"
 psql_as() { psql -h 127.0.0.1 -p "$PORT" -v ON_ERROR_STOP=1 -qAt -U "$@"; }
 if [ -z "$(psql_as postgres -d postgres -c "select 1 from pg_roles where rolname = '$USER_NAME'")" ]; then
     psql_as postgres -d postgres -c "create role \"$USER_NAME\" login createdb"

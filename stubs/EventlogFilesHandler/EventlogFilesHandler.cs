@@ -127,7 +127,7 @@ namespace EventlogFilesHandler
             Directory.CreateDirectory(folder);
             string target = Path.Combine(folder, _file.Name);
             _file.MoveTo(target);
-            File.WriteAllText(target + EventLogFilesDeclares.BackupReasonFileExtention, reason, Encoding.UTF8);
+            File.WriteAllText(target + EventLogFilesDeclares.BackupReasonFileExtention, reason);
         }
     }
 }
