@@ -109,6 +109,8 @@ namespace EventLogManager.Tests
         {
             Manager.Sql("insert into dbo.Events (EventTime, Source, EventText) values (now(), 'RestoreTest', 'kept')");
             string document = Path.Combine(MainStorage.Instance.RestoredDocumentsFolder, "restored_01022025120000_1.png");
+            string upgraded = Path.Combine(MainStorage.Instance.RestoredDocumentsFolder, "2025/02/01/restored_01022025120000_1.png");
+            File.Delete(upgraded);
             File.WriteAllText(document, "");
             Backup("restore.backup", false);
             Manager.Sql("delete from dbo.Events where Source = 'RestoreTest'");
@@ -118,7 +120,7 @@ namespace EventLogManager.Tests
             Assert.Equal(1, Restored("select count(*) from dbo.Events where Source = 'RestoreTest'"));
             Assert.Equal(0, Manager.Count("Source = 'RestoreTest'"));
             Assert.False(File.Exists(document));
-            Assert.True(File.Exists(Path.Combine(MainStorage.Instance.RestoredDocumentsFolder, "2025/02/01/restored_01022025120000_1.png")));
+            Assert.True(File.Exists(upgraded));
         }
 
         [Fact]
