@@ -85,28 +85,34 @@ namespace Microsoft.Data.SqlClient
 
         public int ExecuteNonQuery()
         {
-            return CommandType == CommandType.StoredProcedure ? CallProcedure(-1) : Run(cmd => cmd.ExecuteNonQuery());
+            if (CommandType != CommandType.StoredProcedure)
+                return Run(cmd => cmd.ExecuteNonQuery());
+            CallProcedure();
+            return -1;
         }
 
         public object ExecuteScalar()
         {
-            return CommandType == CommandType.StoredProcedure ? CallProcedure<object>(null) : Run(cmd => cmd.ExecuteScalar());
+            return CommandType == CommandType.StoredProcedure ? CallProcedure() : Run(cmd => cmd.ExecuteScalar());
         }
 
-        private T CallProcedure<T>(T nonQueryResult)
+        /// <summary>
+        /// Gives the first column of the function's row, or null when it returns none.
+        /// </summary>
+        private object CallProcedure()
         {
             return Run(cmd =>
             {
                 using (DbDataReader reader = cmd.ExecuteReader())
                 {
                     if (!reader.Read())
-                        return nonQueryResult;
+                        return null;
                     foreach (SqlParameter param in Parameters.Where(p => p.Direction != ParameterDirection.Input))
                     {
                         string column = param.Direction == ParameterDirection.ReturnValue ? "return_value" : param.ParameterName.TrimStart('@');
                         param.Value = reader.GetValue(reader.GetOrdinal(column));
                     }
-                    return nonQueryResult == null ? (T)reader.GetValue(0) : nonQueryResult;
+                    return reader.GetValue(0);
                 }
             });
         }
