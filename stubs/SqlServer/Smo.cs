@@ -29,23 +29,21 @@ namespace Microsoft.SqlServer.Management.Common
 
     public class ServerConnection
     {
-        private readonly System.Data.SqlClient.SqlConnectionStringBuilder _settings;
-
         /// <summary>
         /// A server connection, on PostgreSQL's maintenance database.
         /// </summary>
         public ServerConnection(SqlConnectionInfo info)
         {
-            _settings = new System.Data.SqlClient.SqlConnectionStringBuilder
+            Settings = new System.Data.SqlClient.SqlConnectionStringBuilder
             {
                 DataSource = info.ServerName, UserID = info.UserName, Password = info.Password, Pooling = false
             };
-            SqlConnectionObject = new SqlConnection(_settings.ConnectionString);
+            SqlConnectionObject = new SqlConnection(Settings.ConnectionString);
         }
 
         public ServerConnection(SqlConnection connection)
         {
-            _settings = new System.Data.SqlClient.SqlConnectionStringBuilder(connection.ConnectionString);
+            Settings = new System.Data.SqlClient.SqlConnectionStringBuilder(connection.ConnectionString);
             SqlConnectionObject = connection;
         }
 
@@ -58,7 +56,7 @@ namespace Microsoft.SqlServer.Management.Common
 
         public bool IsOpen { get { return SqlConnectionObject.State == ConnectionState.Open; } }
 
-        internal System.Data.SqlClient.SqlConnectionStringBuilder Settings { get { return _settings; } }
+        internal System.Data.SqlClient.SqlConnectionStringBuilder Settings { get; private set; }
 
         public void Connect()
         {
@@ -110,7 +108,7 @@ namespace Microsoft.SqlServer.Management.Common
         /// </summary>
         internal SqlConnection ConnectTo(string database)
         {
-            return new SqlConnection(new System.Data.SqlClient.SqlConnectionStringBuilder(_settings.ConnectionString)
+            return new SqlConnection(new System.Data.SqlClient.SqlConnectionStringBuilder(Settings.ConnectionString)
             {
                 InitialCatalog = database, Pooling = false
             }.ConnectionString);
