@@ -91,8 +91,8 @@ namespace Microsoft.SqlServer.Management.Smo
         protected string RunTool(Server server, string tool, string arguments, string tableDoneMarker = null, int tableCount = 0)
         {
             var settings = server.ConnectionContext.Settings;
-            string[] host = settings.DataSource.Split(',');
-            var start = new ProcessStartInfo(tool, string.Format("-h {0} -p {1} -U \"{2}\" -w {3}", host[0], host.Length > 1 ? host[1] : "5432", settings.UserID, arguments))
+            var postgres = server.ConnectionContext.SqlConnectionObject.Inner;
+            var start = new ProcessStartInfo(tool, string.Format("-h {0} -p {1} -U \"{2}\" -w {3}", postgres.Host, postgres.Port, settings.UserID, arguments))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
@@ -189,7 +189,7 @@ namespace Microsoft.SqlServer.Management.Smo
         public void SqlRestore(Server server)
         {
             int tables = TableOfContents(server).Split('\n').Count(l => l.Contains(" TABLE DATA "));
-            string name = "\"" + Database.Replace("\"", "\"\"") + "\"";
+            string name = ServerConnection.QuoteName(Database);
             if (ReplaceDatabase)
             {
                 server.ConnectionContext.Execute("drop database if exists " + name).ExecuteNonQuery();

@@ -84,12 +84,20 @@ namespace Microsoft.SqlServer.Management.Common
                 return Execute(sqlCommand).ExecuteScalar();
             }
 
-            string text = bracketed.Replace(sqlCommand, m => "\"" + m.Groups[1].Value.Replace("]]", "]").Replace("\"", "\"\"") + "\"");
+            string text = bracketed.Replace(sqlCommand, m => QuoteName(m.Groups[1].Value.Replace("]]", "]")));
             using (SqlConnection connection = ConnectTo(database.Groups[1].Value.Replace("]]", "]")))
             {
                 connection.Open();
                 return new SqlCommand(text, connection) { CommandTimeout = StatementTimeout }.ExecuteScalar();
             }
+        }
+
+        /// <summary>
+        /// A name in double quotes, as PostgreSQL takes it in SQL text.
+        /// </summary>
+        internal static string QuoteName(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
@@ -177,24 +185,28 @@ namespace Microsoft.SqlServer.Management.Smo
             _server = server;
             Name = name;
             Collation = collation;
-            FileGroups = new List<FileGroup> { new FileGroup(new DataFile(server, name)) };
         }
 
         public string Name { get; private set; }
         public string Collation { get; private set; }
-        public List<FileGroup> FileGroups { get; private set; }
+        /// <summary>
+        /// Its sizes are read when it is asked for.
+        /// </summary>
+        public List<FileGroup> FileGroups
+        {
+            get { return new List<FileGroup> { new FileGroup(new DataFile(_server, Name)) }; }
+        }
 
         /// <summary>
-        /// PostgreSQL keeps its sizes current: the files' next Refresh reads them.
+        /// PostgreSQL keeps its sizes current, and FileGroups reads them anew each time.
         /// </summary>
         public void RecalculateSpaceUsage()
         {
-            FileGroups.ForEach(g => g.Files.ForEach(f => f.Refresh()));
         }
 
         public void Drop()
         {
-            _server.ConnectionContext.Execute("drop database \"" + Name.Replace("\"", "\"\"") + "\"").ExecuteNonQuery();
+            _server.ConnectionContext.Execute("drop database " + ServerConnection.QuoteName(Name)).ExecuteNonQuery();
         }
     }
 
