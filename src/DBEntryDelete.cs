@@ -98,7 +98,7 @@ namespace EventLogManager
                 if (bCheckDB) {
                     if (EventLogDBAdmin.GetPercentFreeSpace(out double freeSpace)) {
                         if (freeSpace < 10) {
-                            BisLogger.Instance.WriteNormal($"DBEntryDelete - {(freeSpace / 100).ToString("P02")}% free space available -> continue to delete...");
+                            BisLogger.Instance.WriteNormal($"DBEntryDelete - {(freeSpace / 100).ToString("P02")} free space available -> continue to delete...");
                             bDeleteAgainBecauseDBNearlyFull = true;
                             // Moves the limit one day closer to now on each pass. With a hold-back
                             // of 0, the limit is the start time itself, which removes everything

@@ -73,7 +73,7 @@ namespace EventLogManager
 
                     if (_DBSatate != LogBookState.DBNearOverflow)
                     {
-                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is full: {0}%! Try to delete EventLog entries.", (dbFillState / 100.0).ToString("P02"));
+                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is full: {0}! Try to delete EventLog entries.", (dbFillState / 100.0).ToString("P02"));
                     }
                     _DBSatate = LogBookState.DBNearOverflow;
 
@@ -87,7 +87,7 @@ namespace EventLogManager
 
                     if (_DBSatate != LogBookState.DBAlmostNearOverflow)
                     {
-                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is nearly full: {0}%!", (dbFillState / 100.0).ToString("P02"));
+                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is nearly full: {0}!", (dbFillState / 100.0).ToString("P02"));
                     }
                     _DBSatate = LogBookState.DBAlmostNearOverflow;
                 }
@@ -97,7 +97,7 @@ namespace EventLogManager
 
                     if (_DBSatate != LogBookState.NormalOperating)
                     {
-                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB used space {0}% is ok!", (dbFillState / 100.0).ToString("P02"));
+                        BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB used space {0} is ok!", (dbFillState / 100.0).ToString("P02"));
                     }
                     _DBSatate = LogBookState.NormalOperating;
                 }

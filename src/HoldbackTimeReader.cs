@@ -101,8 +101,8 @@ namespace EventLogManager
 
         /// <summary>
         /// Weeks are clamped to 1..530. The result is the days back to the scheduled day plus whole
-        /// weeks. Example: C# Wednesday (3) becomes 1; with schedule 4 that gives 1 + 7 - 4 = 4,
-        /// and with 2 weeks the result is 4 + 14 = 18.
+        /// weeks. Example: C# Wednesday (3) becomes 2; with schedule 4 that gives 2 + 7 - 4 = 5,
+        /// and with 2 weeks the result is 5 + 14 = 19.
         /// </summary>
         private static int GetDaysToKeepForWeek(DateTime oCurTime, int iWeeks, int iDayOfWeek)
         {
@@ -136,10 +136,10 @@ namespace EventLogManager
             // 6 - Saturday
 
             //--- Convert from WinDayOfWeek to DataBaseDayOfWeek
-            if (iCurDayOfWeeks == 1) // If Monday
+            if (iCurDayOfWeeks == 0) // If Sunday
                 iCurDayOfWeeks = 6;
             else
-                iCurDayOfWeeks -= 2;  // Any other day is equal to the WinDayOfWeekday minus 2
+                iCurDayOfWeeks -= 1;  // Any other day is equal to the WinDayOfWeekday minus 1
 
             int iDays = 0;
             // A scheduled value above today's converted value wraps back into the previous week.

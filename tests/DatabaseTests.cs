@@ -98,6 +98,7 @@ namespace EventLogManager.Tests
                 Assert.Equal(days("1, 1, 2"), days("1, -4, 2"));
                 Assert.Equal(days("1, 530, 2"), days("1, 900, 2"));
                 Assert.InRange(days("1, 1, 2"), 7, 13);
+                Assert.Equal(14, days("1, 2, " + ((int)DateTime.Today.DayOfWeek + 6) % 7));
                 // months, clamped to 1..120, counted from the first of this month
                 Assert.InRange(days("2, 1, 0") - (DateTime.Today.Day - 1), 28, 31);
                 Assert.Equal(days("2, 1, 0"), days("2, 0, 0"));

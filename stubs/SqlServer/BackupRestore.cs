@@ -149,6 +149,9 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public void SqlBackup(Server server)
         {
+            // pg_dump would write to its standard output; SQL Server cannot open such a device.
+            if (string.IsNullOrEmpty(FilePath))
+                throw new FailedOperationException("Cannot open backup device ''.");
             int tables;
             using (var connection = server.ConnectionContext.ConnectTo(Database))
             {
