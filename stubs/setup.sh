@@ -24,7 +24,9 @@ chown postgres: "$DATA"
 if [ ! -f "$DATA/PG_VERSION" ]; then
     runuser -u postgres -- "$PGBIN/initdb" -D "$DATA" --auth=trust -U postgres -E UTF8 >/dev/null
 fi
-if ! runuser -u postgres -- "$PGBIN/pg_ctl" -D "$DATA" status >/dev/null; then
+if ! "$PGBIN/pg_isready" -q -h 127.0.0.1 -p "$PORT"; then
+    # A cluster that was not shut down leaves its lock files behind; their process number may now be another's.
+    rm -f "$DATA/postmaster.pid" "/tmp/.s.PGSQL.$PORT.lock"
     runuser -u postgres -- "$PGBIN/pg_ctl" -D "$DATA" -w -l "$DATA/server.log" \
         -o "-p $PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
