@@ -10,8 +10,9 @@ namespace EventLogManager
     {
         /// <summary>
         /// Shrinks only the primary data file of the configured database, to its current size in MB
-        /// (used plus available), so the file gives back space freed by deletions. The server
-        /// wrapper holds its lock until the using block ends.
+        /// (used plus available), so the file keeps its size: DBEntryDelete reads its free share
+        /// next, and a file shrunk to its used space would be under 10 % free and lose day after
+        /// day. The server wrapper holds its lock until the using block ends.
         /// </summary>
         public static void ShrinkDB()
         {

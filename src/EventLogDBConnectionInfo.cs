@@ -27,7 +27,7 @@ namespace EventLogManager
 
                     _sqlBuilder = new SqlConnectionStringBuilder
                                     {
-                                        DataSource = dbServer, TrustServerCertificate = true, Encrypt = true
+                                        DataSource = dbServer, TrustServerCertificate = false, Encrypt = true
                                     };
 
                     // An empty name leaves InitialCatalog empty, so the login's default database
@@ -66,7 +66,7 @@ namespace EventLogManager
             get
             {
                 UpdatePassword();
-                return new SqlConnectionInfo(_sqlBuilder.DataSource, _sqlBuilder.UserID, _sqlBuilder.Password) {EncryptConnection = true , TrustServerCertificate = true };
+                return new SqlConnectionInfo(_sqlBuilder.DataSource, _sqlBuilder.UserID, _sqlBuilder.Password) {EncryptConnection = true , TrustServerCertificate = false };
             }
         }
 

@@ -11,6 +11,7 @@ namespace EventLogManager
     internal class EventLogDBDeleteWatcher
     {
         private Timer _timer;
+        private bool _stopped; // true after Stop; a running delete then sets no new timer.
 
         public void Start()
         {
@@ -19,6 +20,7 @@ namespace EventLogManager
 
         public void Stop()
         {
+            _stopped = true;
             _timer?.Stop();
         }
 
@@ -45,11 +47,13 @@ namespace EventLogManager
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             var runAgain = DeleteEntries();
+            if (_stopped)
+                return;
             // The new timer replaces the old one; the old one is not disposed but, being one-shot,
             // does not fire again.
             SetTimer();
 
-            // DeleteEntries always returns true, so this one-minute retry is never reached.
+            // A failed delete is tried again in one minute instead of tomorrow.
             if (!runAgain)
             {
                 _timer.Stop();
@@ -64,6 +68,7 @@ namespace EventLogManager
             {
                 BisLogger.Instance.WriteNormal("EventLogDBDeleteWatcher: check if entries must be deleted. Time: {0}.", DateTime.Now);
                 DBEntryDelete.Delete(true);
+                return true;
             }
             catch (EventLogDBConnectionExc exc)
             {
@@ -78,7 +83,7 @@ namespace EventLogManager
                 MainStorage.Instance.WriteExceptionLine(exc);
             }
 
-            return true;
+            return false;
         }
     }
 }

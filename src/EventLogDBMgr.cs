@@ -22,6 +22,7 @@ namespace EventLogManager
         private EventLogDBDeleteWatcher _deleteWatcher;
         private bool _isDBOpened; // true, if connection to DB is established.
         private EventLogDBSizeWatcher _sizeWatcher;
+        private bool _stopped; // true after Stop; the connection check then leaves the timer stopped.
 
         private readonly Timer _timer = new Timer(CheckConnectionInterval);
 
@@ -103,7 +104,11 @@ namespace EventLogManager
         {
             _sizeWatcher?.Stop();
             _deleteWatcher?.Stop();
-            _timer.Stop();
+            lock (_timer)
+            {
+                _stopped = true;
+                _timer.Stop();
+            }
         }
 
         private void SetTimer()
@@ -227,8 +232,12 @@ namespace EventLogManager
                 MainStorage.Instance.WriteExceptionLine(exc);
             }
 
-            // Always restarts the one-shot timer, even after an error, so checking never stops.
-            _timer.Start();
+            // Restarts the one-shot timer, even after an error, so checking goes on until Stop.
+            lock (_timer)
+            {
+                if (!_stopped)
+                    _timer.Start();
+            }
         }
 
         #endregion private function

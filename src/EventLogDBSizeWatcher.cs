@@ -19,6 +19,7 @@ namespace EventLogManager
 
         private const int CheckSizeInterval = 10 * 1000; // 10 seconds
         private LogBookState _DBSatate;
+        private bool _stopped; // true after Stop; a running check then leaves the timer stopped.
 
         private const double FullDatabaseFillState = 95; // in percent
         private const double AlmostFullDatabaseFillState = 80; // in percent
@@ -41,13 +42,21 @@ namespace EventLogManager
 
         public void Stop()
         {
-            _Timer.Stop();
+            lock (_Timer)
+            {
+                _stopped = true;
+                _Timer.Stop();
+            }
         }
 
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             CheckSize();
-            _Timer.Start();
+            lock (_Timer)
+            {
+                if (!_stopped)
+                    _Timer.Start();
+            }
         }
 
         private void CheckSize()

@@ -32,7 +32,7 @@ namespace EventLogManager
                         Pooling = false,
                         UserID = BISEventLogDeclares.BISEventLog_WriterUserName,
                         Password = BISDBUserHelper.GetDBUserInfoFromFile("LogbuchWriter", new string[] { Bis.SecureInfo.Declares.BIS_CRYPTO_DBUSER_PWHASH(), Bis.SecureInfo.Declares.BIS_CRYPTO_DBUSER_VIKEY() })[1],
-                        TrustServerCertificate = true,
+                        TrustServerCertificate = false,
                         Encrypt = true
                     };
 

@@ -64,8 +64,8 @@ namespace EventLogManager
                 // is only logged.
                 if (Program.RunAsService)
                 {
-                    System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(WinService.ManagerServiceName);
-                    sc.Stop();
+                    using (System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(WinService.ManagerServiceName))
+                        sc.Stop();
                 }
             }
         }

@@ -35,9 +35,9 @@ namespace EventLogManager.Tests
             return client.ToString();
         }
 
-        private static void Restore(string name)
+        private static void Restore(string name, Client client = null)
         {
-            new WcfActions().OnStartRestore(new EventLogServerRestoreCallbacks(new Client()), Path.Combine(Folder, name));
+            new WcfActions().OnStartRestore(new EventLogServerRestoreCallbacks(client ?? new Client()), Path.Combine(Folder, name));
         }
 
         private static long Restored(string sql)
@@ -114,9 +114,17 @@ namespace EventLogManager.Tests
             File.WriteAllText(document, "");
             Backup("restore.backup", false);
             Manager.Sql("delete from dbo.Events where Source = 'RestoreTest'");
+            var refusals = new List<string>();
+            var client = new Client();
+            client.OnLine = () =>
+            {
+                while (refusals.Count < 2)
+                    refusals.Add(Assert.Throws<DBRestoreExc>(() => Restore("restore.backup")).Message);
+            };
 
-            Restore("restore.backup");
+            Restore("restore.backup", client);
 
+            Assert.Equal(new[] { "Restore is in progress! Try again later.", "Restore is in progress! Try again later." }, refusals);
             Assert.Equal(1, Restored("select count(*) from dbo.Events where Source = 'RestoreTest'"));
             Assert.Equal(0, Manager.Count("Source = 'RestoreTest'"));
             Assert.False(File.Exists(document));

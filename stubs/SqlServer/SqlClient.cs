@@ -11,7 +11,8 @@ namespace Microsoft.Data.SqlClient
 {
     /// <summary>
     /// Opens a PostgreSQL connection from a SQL Server connection string: Data Source is
-    /// "host,port" as SQL Server writes it, Initial Catalog the database.
+    /// "host,port" as SQL Server writes it, Initial Catalog the database. Encrypt and
+    /// TrustServerCertificate are not used: the cluster listens on 127.0.0.1 without TLS.
     /// </summary>
     public class SqlConnection : IDisposable
     {
