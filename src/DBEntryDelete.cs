@@ -157,9 +157,9 @@ namespace EventLogManager
             BisLogger.Instance.WriteDebug($"DBEntryDelete: check if there are entries older than {searchTime}.");
 
             SqlCommand command = new SqlCommand("existsItemOlderThan", connection) { CommandType = CommandType.StoredProcedure };
-            SqlParameter oldestDate = new SqlParameter("@dateLimit", SqlDbType.DateTime)
+            SqlParameter dateLimit = new SqlParameter("@dateLimit", SqlDbType.DateTime)
             { Value = searchTime };
-            command.Parameters.Add(oldestDate);
+            command.Parameters.Add(dateLimit);
             SqlParameter result = new SqlParameter() { Direction = ParameterDirection.ReturnValue };
             command.Parameters.Add(result);
 
@@ -216,9 +216,9 @@ namespace EventLogManager
                 CommandTimeout = DBDeleteCommandTimeout
             };
 
-            SqlParameter oldestDate = new SqlParameter("@dateLimit", SqlDbType.DateTime)
+            SqlParameter dateLimit = new SqlParameter("@dateLimit", SqlDbType.DateTime)
             { Value = searchTime };
-            command.Parameters.Add(oldestDate);
+            command.Parameters.Add(dateLimit);
 
             SqlParameter result = new SqlParameter()
             {

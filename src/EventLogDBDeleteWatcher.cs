@@ -35,10 +35,10 @@ namespace EventLogManager
                 deltaDT = deltaDT.AddDays(1);
 
             DateTime nextRunDT = new DateTime(deltaDT.Year, deltaDT.Month, deltaDT.Day, 1, 0, 1, 0);
-            var byteTS = nextRunDT - nowDt;
+            var timeToNextRun = nextRunDT - nowDt;
 
             // A one-shot timer; each run builds a new timer for the next day.
-            _timer = new Timer {Interval = byteTS.TotalMilliseconds, Enabled = false};
+            _timer = new Timer {Interval = timeToNextRun.TotalMilliseconds, Enabled = false};
             _timer.Elapsed += OnTimedEvent;
             _timer.AutoReset = false;
             _timer.Start();
@@ -46,7 +46,7 @@ namespace EventLogManager
 
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            var runAgain = DeleteEntries();
+            var deleted = DeleteEntries();
             if (_stopped)
                 return;
             // The new timer replaces the old one; the old one is not disposed but, being one-shot,
@@ -54,7 +54,7 @@ namespace EventLogManager
             SetTimer();
 
             // A failed delete is tried again in one minute instead of tomorrow.
-            if (!runAgain)
+            if (!deleted)
             {
                 _timer.Stop();
                 _timer.Interval = 1000 * 60;

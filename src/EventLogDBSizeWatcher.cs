@@ -18,7 +18,7 @@ namespace EventLogManager
         private Timer _Timer = new Timer(CheckSizeInterval);
 
         private const int CheckSizeInterval = 10 * 1000; // 10 seconds
-        private LogBookState _DBSatate;
+        private LogBookState _DBState;
         private bool _stopped; // true after Stop; a running check then leaves the timer stopped.
 
         private const double FullDatabaseFillState = 95; // in percent
@@ -80,11 +80,11 @@ namespace EventLogManager
                 {
                     WcfServer.SendLogbookState(LogBookState.DBNearOverflow);
 
-                    if (_DBSatate != LogBookState.DBNearOverflow)
+                    if (_DBState != LogBookState.DBNearOverflow)
                     {
                         BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is full: {0}! Try to delete EventLog entries.", (dbFillState / 100.0).ToString("P02"));
                     }
-                    _DBSatate = LogBookState.DBNearOverflow;
+                    _DBState = LogBookState.DBNearOverflow;
 
                     // Runs on the timer thread; the next check waits until the delete has
                     // finished.
@@ -94,21 +94,21 @@ namespace EventLogManager
                 {
                     WcfServer.SendLogbookState(LogBookState.DBAlmostNearOverflow);
 
-                    if (_DBSatate != LogBookState.DBAlmostNearOverflow)
+                    if (_DBState != LogBookState.DBAlmostNearOverflow)
                     {
                         BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB is nearly full: {0}!", (dbFillState / 100.0).ToString("P02"));
                     }
-                    _DBSatate = LogBookState.DBAlmostNearOverflow;
+                    _DBState = LogBookState.DBAlmostNearOverflow;
                 }
                 else
                 {
                     WcfServer.SendLogbookState(LogBookState.NormalOperating);
 
-                    if (_DBSatate != LogBookState.NormalOperating)
+                    if (_DBState != LogBookState.NormalOperating)
                     {
                         BisLogger.Instance.WriteNormal("EventLogDBSizeWatcher: EventLog DB used space {0} is ok!", (dbFillState / 100.0).ToString("P02"));
                     }
-                    _DBSatate = LogBookState.NormalOperating;
+                    _DBState = LogBookState.NormalOperating;
                 }
 
             }
@@ -134,7 +134,7 @@ namespace EventLogManager
         {
             get
             {
-                if (_DBSatate != LogBookState.DBNearOverflow)
+                if (_DBState != LogBookState.DBNearOverflow)
                 {
                     return false;
                 }

@@ -26,38 +26,38 @@ namespace EventLogManager
                 {
 
                     SqlCommand command = new SqlCommand("getHoldBackTime", cWrp.Connection) { CommandType = CommandType.StoredProcedure };
-                    SqlParameter param = new SqlParameter("@return", retVal);
-                    param.Direction = ParameterDirection.ReturnValue;
-                    command.Parameters.Add(param);
+                    SqlParameter returnParam = new SqlParameter("@return", retVal);
+                    returnParam.Direction = ParameterDirection.ReturnValue;
+                    command.Parameters.Add(returnParam);
 
-                    SqlParameter param1 = new SqlParameter("@periodType", periodType);
-                    param1.Direction = ParameterDirection.Output;
-                    command.Parameters.Add(param1);
+                    SqlParameter periodTypeParam = new SqlParameter("@periodType", periodType);
+                    periodTypeParam.Direction = ParameterDirection.Output;
+                    command.Parameters.Add(periodTypeParam);
 
-                    SqlParameter param2 = new SqlParameter("@periodLength", periodLength);
-                    param2.Direction = ParameterDirection.Output;
-                    command.Parameters.Add(param2);
+                    SqlParameter periodLengthParam = new SqlParameter("@periodLength", periodLength);
+                    periodLengthParam.Direction = ParameterDirection.Output;
+                    command.Parameters.Add(periodLengthParam);
 
-                    SqlParameter param3 = new SqlParameter("@scheduleInfo", scheduleInfo);
-                    param3.Direction = ParameterDirection.Output;
-                    command.Parameters.Add(param3);
+                    SqlParameter scheduleInfoParam = new SqlParameter("@scheduleInfo", scheduleInfo);
+                    scheduleInfoParam.Direction = ParameterDirection.Output;
+                    command.Parameters.Add(scheduleInfoParam);
 
                     // The scalar result is ignored; all values come from the output parameters,
                     // which are filled once the procedure has run.
                     command.ExecuteScalar();
 
                     // Each output is checked on its own, so a NULL in one keeps only that default.
-                    if (param3.Value != DBNull.Value)
+                    if (scheduleInfoParam.Value != DBNull.Value)
                     {
-                        scheduleInfo = (int)param3.Value;
+                        scheduleInfo = (int)scheduleInfoParam.Value;
                     }
-                    if (param2.Value != DBNull.Value)
+                    if (periodLengthParam.Value != DBNull.Value)
                     {
-                        periodLength = (int)param2.Value;
+                        periodLength = (int)periodLengthParam.Value;
                     }
-                    if (param1.Value != DBNull.Value)
+                    if (periodTypeParam.Value != DBNull.Value)
                     {
-                        periodType = (int)param1.Value;
+                        periodType = (int)periodTypeParam.Value;
                     }
                 }
                 catch (SqlException ex)
