@@ -5,7 +5,6 @@ using System.Collections;
 using System.Data;
 using System.IO;
 using System.Threading;
-using static EventLogManager.DBEntryDelete;
 
 namespace EventLogManager
 {
@@ -119,7 +118,7 @@ namespace EventLogManager
             bool bDBCleanUpNeeded = false;
             do // one entry could have two or three related 'children' - do several single DELETE instead of only at sigle DELETE with joined entries...
             {
-                using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection() as EventLogConnectionWrp) {
+                using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection()) {
                     if (!ExistsItemOlderThan(connectionWrp.Connection, searchTime))
                         break;
 
@@ -178,7 +177,7 @@ namespace EventLogManager
         /// </summary>
         public static bool GetOldestEntry(out DateTime oldestDate)
         {
-            using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection() as EventLogConnectionWrp) {
+            using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection()) {
                 BisLogger.Instance.WriteDebug($"DBEntryDelete: get the oldest entry.");
 
                 SqlCommand command = new SqlCommand("getOldestItem", connectionWrp.Connection) { CommandType = CommandType.StoredProcedure };

@@ -16,7 +16,7 @@ namespace EventLogManager
         /// </summary>
         public static void ShrinkDB()
         {
-            using (var eventLogServer = EventLogDBMgr.Instance.GetEventLogServerForBackup() as EventLogServerWrp) {
+            using (var eventLogServer = EventLogDBMgr.Instance.GetEventLogServerForBackup()) {
 
                 BisLogger.Instance.WriteNormal($"EventLogDBAdmin: Start to shrink the database!");
 
@@ -41,7 +41,7 @@ namespace EventLogManager
         /// </summary>
         public static void RecalculateSpaceUsage()
         {
-            using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection() as EventLogConnectionWrp) {
+            using (var connectionWrp = EventLogDBMgr.Instance.GetEventLogDBConnection()) {
 
                 Server svr = GetServer(connectionWrp.Connection);
 
@@ -75,7 +75,7 @@ namespace EventLogManager
         public static bool GetPercentFreeSpace(out double freeSpace)
         {
             freeSpace = 100;
-            using (var eventLogServer = EventLogDBMgr.Instance.GetEventLogServerForDBOperations() as EventLogServerWrp) {
+            using (var eventLogServer = EventLogDBMgr.Instance.GetEventLogServerForDBOperations()) {
                 foreach (FileGroup fileGroup in eventLogServer.EventLogServer.Databases[EventLogDBMgr.Instance.ConnectionInfo.DatabaseName].FileGroups) {
                     foreach (DataFile dataFile in fileGroup.Files) {
                         if (dataFile.IsPrimaryFile == false)

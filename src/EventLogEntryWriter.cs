@@ -53,7 +53,7 @@ namespace EventLogManager
                     if (!bRet)
                         break;
 
-                    using (EventLogConnectionWrp eventLogDBConnection = EventLogDBMgr.Instance.GetEventLogDBConnection() as EventLogConnectionWrp)
+                    using (EventLogConnectionWrp eventLogDBConnection = EventLogDBMgr.Instance.GetEventLogDBConnection())
                     {
                         SqlTransaction transaction = null;
                         try

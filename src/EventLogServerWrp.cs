@@ -21,7 +21,7 @@ namespace EventLogManager
             if (!_locker.Equire(LockTimeout))
                 throw new EventLogServerConnectionLockedExc();
 
-            ServerConnection connection = new ServerConnection((EventLogDBMgr.Instance.ConnectionInfo).SqlConnectionInfoToServer)
+            ServerConnection connection = new ServerConnection(EventLogDBMgr.Instance.ConnectionInfo.SqlConnectionInfoToServer)
             {
                 StatementTimeout = 0 // avoid timeouts
             };

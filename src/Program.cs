@@ -56,7 +56,7 @@ namespace EventLogManager
                     return true;
                 }
                 // for a service, our parent process will be "services.exe"
-                if (string.Compare(parent.ProcessName.ToLower(), "services".ToLower(), true) != 0)
+                if (string.Compare(parent.ProcessName, "services", true) != 0)
                 {
                     return false;
                 }
