@@ -3,8 +3,7 @@ namespace EventLogManager
     internal class CommonDeclares
     {
         /// <summary>
-        /// Registry value names for the platform settings; EventLogDBConnectionInfo reads the same
-        /// names as literals.
+        /// Registry value names for the platform settings, read by the two connection infos.
         /// </summary>
         public const string BisSqlServerInstanceName = "SQLServerInstanceName";
         public const string BisLogbookDatabaseName = "LogbookDatabaseName";

@@ -30,7 +30,7 @@ namespace EventLogManager
         /// </summary>
         public static void DeleteToMakeDBFree()
         {
-            BisLogger.Instance.WriteNormal($"DBEntryDelete: Delete the entries beginning from the oldest to get the {10}% free space!");
+            BisLogger.Instance.WriteNormal($"DBEntryDelete: Delete the entries beginning from the oldest to get the {EventLogDBSizeWatcher.DB_KAPAZITAET_FREI}% free space!");
 
             //Get the oldest entry
             if (GetOldestEntry(out DateTime oldestDate)==false) {
@@ -96,7 +96,7 @@ namespace EventLogManager
                 // if DB full, try to delete items with reduced hold back. Successful if more than 10% DB file free.
                 if (bCheckDB) {
                     if (EventLogDBAdmin.GetPercentFreeSpace(out double freeSpace)) {
-                        if (freeSpace < 10) {
+                        if (freeSpace < EventLogDBSizeWatcher.DB_KAPAZITAET_FREI) {
                             BisLogger.Instance.WriteNormal($"DBEntryDelete - {(freeSpace / 100).ToString("P02")} free space available -> continue to delete...");
                             bDeleteAgainBecauseDBNearlyFull = true;
                             // Moves the limit one day closer to now on each pass. With a hold-back

@@ -22,8 +22,8 @@ namespace EventLogManager
                 {
                     // A missing value makes GetValue return null, and ToString then throws
                     // NullReferenceException.
-                    var dbServer = main.GetValue("SQLServerInstanceName").ToString();
-                    var logBookDb = main.GetValue("LogbookDatabaseName").ToString();
+                    var dbServer = main.GetValue(CommonDeclares.BisSqlServerInstanceName).ToString();
+                    var logBookDb = main.GetValue(CommonDeclares.BisLogbookDatabaseName).ToString();
 
                     _sqlBuilder = new SqlConnectionStringBuilder
                                     {

@@ -25,7 +25,7 @@ namespace EventLogManager
         private const double AlmostFullDatabaseFillState = 80; // in percent
 
         /// <summary>
-        /// Not used in this class.
+        /// Not used in this class; DBEntryDelete deletes until this share is free.
         /// </summary>
         public const int DB_KAPAZITAET_FREI = 10; // in percent
 

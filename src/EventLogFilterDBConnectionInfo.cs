@@ -22,8 +22,8 @@ namespace EventLogManager
                 if (regKey != null)
                 {
                     // A missing registry value throws a NullReferenceException on ToString.
-                    string serverName = regKey.GetValue("SQLServerInstanceName").ToString();
-                    string databaseName = regKey.GetValue("LogbookFilterDatabaseName").ToString();
+                    string serverName = regKey.GetValue(CommonDeclares.BisSqlServerInstanceName).ToString();
+                    string databaseName = regKey.GetValue(CommonDeclares.BisLogbookFilterDatabaseName).ToString();
 
                     _sqlBuilder = new SqlConnectionStringBuilder
                     {
